@@ -1,0 +1,89 @@
+using System;
+using System.Xml;
+using System.Collections;
+using System.Collections.Generic;
+
+using BelmeVan.ProteinObjects;
+using BelmeVan.Utils;
+using Util = BelmeVan.Utils.StoryUnitTestIO.ParagonFileUtil;
+using System.Security.Cryptography;
+using System.Security;
+using DS = Utility;
+using NUnit.Framework;
+
+namespace ABI.ProteinPilot.WorkflowEngine
+{
+	/// <summary>
+	/// Reads workflow definitions from XML and produces the workflow for given search settings.
+	/// </summary>
+	public class WorkflowXMLFactory
+	{
+		string parameterFileName="";
+		SortedList workflows = new SortedList();
+
+		public WorkflowXMLFactory(XmlTextReader xml)
+		{
+
+			while(xml.Read()==true)
+			{
+				if(xml.NodeType==XmlNodeType.Element)
+				{
+					string nm = xml.Name.ToLower();
+					switch(nm)
+					{
+						
+						case "workflow":
+						{
+							XMLWorkflow flow = new XMLWorkflow(xml);
+							workflows.Add(flow.XmlID,flow);
+							break;
+						}
+						
+					}
+				}
+			}
+		}
+		#region properties
+
+		public string ParameterFileName
+		{
+			get{return parameterFileName;}
+		}
+		#endregion
+		public XMLWorkflow Produce(UISettings uisettings, ParameterTranslation UIT, bool distributed)
+		{
+			float res = UIT.GetResponseCurve("RESPONSE_CURVE:2")[uisettings.SearchEffortName];
+			string wfName = UIT.GetUserInputList("Workflows")[ "FragletOnlySearch" ].Value;
+			if ((res < 0) && (uisettings.Digestion.ToLower() != "none"))
+			{
+				wfName = UIT.GetUserInputList("Workflows")[ "FragletOnlySearch" ].Value;
+			}
+			else if(distributed)
+			{
+				if ( uisettings.Digestion.ToLower() == "none" )
+				{
+					wfName = UIT.GetUserInputList("Workflows")[ "TagletOnlyDistributedWorkflow" ].Value;
+				}
+				else
+				{
+					wfName = UIT.GetUserInputList("Workflows")[ "DefaultDistributedWorkflow" ].Value;
+				}
+			}
+			else
+			{
+				if ( uisettings.Digestion.ToLower() == "none" )
+				{
+					wfName = UIT.GetUserInputList("Workflows")[ "TagletOnlyLocalWorkflow" ].Value;
+				}
+				else
+				{
+					wfName = UIT.GetUserInputList("Workflows")[ "DefaultLocalSearch" ].Value;
+				}
+			}
+			XMLWorkflow flow = (XMLWorkflow)workflows[wfName];
+			XMLWorkflow clone = flow.Clone();
+			return clone;
+		}
+	
+	}
+}
