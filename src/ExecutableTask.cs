@@ -4,8 +4,8 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Xml;
-using BelmeVan.ProteinObjects;
-using BelmeVan.Utils;
+using ABSciex.ProteinObjects;
+using ABSciex.Utils;
 
 namespace ABI.ProteinPilot.WorkflowEngine
 {

@@ -1,5 +1,5 @@
-using BelmeVan.ProteinObjects;
-using BelmeVan.Utils;
+using ABSciex.ProteinObjects;
+using ABSciex.Utils;
 
 namespace ABI.ProteinPilot.WorkflowEngine
 {

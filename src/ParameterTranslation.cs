@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Xml;
-using BelmeVan.ProteinObjects;
+using ABSciex.ProteinObjects;
 
 namespace ABI.ProteinPilot.WorkflowEngine
 {

@@ -2,7 +2,7 @@ using System;
 using System.Configuration;
 using System.IO;
 using NUnit.Framework;
-using BelmeVan.Utils.StoryUnitTestIO;
+using ABSciex.Utils.StoryUnitTestIO;
 
 namespace ABI.ProteinPilot.WorkflowEngine
 {
@@ -22,7 +22,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 		{
 			// Insert the application key for the search resource directory 
 			// and set the local variable to its value.
-            ConfigurationManager.AppSettings["SearchResourceDirectory"] = Path.Combine(ParagonSupportFile.Path, @"Identify_Proteins\");
+            ConfigurationManager.AppSettings["SearchResourceDirectory"] = Path.Combine(ParagonSupportFile.Path, "Identify_Proteins" + Path.DirectorySeparatorChar);
 			_searchResourceDirectory = ConfigurationManager.AppSettings["SearchResourceDirectory"];
 		}
 
@@ -123,7 +123,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 				"No resources in directory. ");
 
             // Directory that doesn't exist looking for a FASTA db.
-            ConfigurationManager.AppSettings["SearchResourceDirectory"] = Path.Combine(ParagonSupportFile.Path, @"NonExistentDir\");
+            ConfigurationManager.AppSettings["SearchResourceDirectory"] = Path.Combine(ParagonSupportFile.Path, "NonExistentDir" + Path.DirectorySeparatorChar);
 			resource = "uniprot_sprot_20080829_contam.fasta";
 			Assert.Catch<DirectoryNotFoundException>(() => SearchResource.ResourceFileLocation(resource, out resourceFileName),
 				"Nonexistent directory. ");

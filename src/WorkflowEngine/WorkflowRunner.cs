@@ -7,7 +7,7 @@ using System.Configuration;
 
 using System.Runtime.Remoting;
 
-using BelmeVan.ProteinObjects;
+using ABSciex.ProteinObjects;
 using ABI.ProteinPilot.WorkflowEngine;
 
 namespace ABI.ProteinPilot.WorkflowEngine

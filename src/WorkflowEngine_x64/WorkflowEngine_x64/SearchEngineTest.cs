@@ -4,21 +4,16 @@ using System.Net.NetworkInformation;
 using System.Threading;
 
 
-using BelmeVan.ProteinObjects;
-using BelmeVan.Utils;
-using BelmeVan.Utils.StoryUnitTestIO;
+using ABSciex.ProteinObjects;
+using ABSciex.Utils;
+using ABSciex.Utils.StoryUnitTestIO;
 
-using Util = BelmeVan.Utils.StoryUnitTestIO.ParagonFileUtil;
+using Util = ABSciex.Utils.StoryUnitTestIO.ParagonFileUtil;
 
 using NUnit.Framework;
 using System.Configuration;
 using System.Diagnostics;
-using ABI.ProteinPilot.QueryContracts;
-using PP5Result = ABI.ProteinPilot.QueryObjects.ProteinGroup.PPResult;
 using System.Security.Cryptography;
-using DS = Utility;
-using ABI.ProteinPilot.Domain.PeptideITQuant;
-using ABI.ProteinPilot.OutputProcessor;
 
 
 namespace ABI.ProteinPilot.WorkflowEngine
@@ -30,10 +25,10 @@ namespace ABI.ProteinPilot.WorkflowEngine
         [SetUp]
         public void SetUp()
         {
-            System.Configuration.ConfigurationManager.AppSettings["WorkingDirectory"] = BelmeVan.Utils.StoryUnitTestIO.ParagonSupportFile.WorkingDirectory;
-            System.Configuration.ConfigurationManager.AppSettings["WorkflowDirectory"] = BelmeVan.Utils.StoryUnitTestIO.ParagonSupportFile.WorkflowDirectory;
-            System.Configuration.ConfigurationManager.AppSettings["DataDictionary"] = BelmeVan.Utils.StoryUnitTestIO.ParagonSupportFile.DataDictionaryFile;
-            System.Configuration.ConfigurationManager.AppSettings["SearchResourceDirectory"] = BelmeVan.Utils.StoryUnitTestIO.ParagonSupportFile.Path + @"FASTASupport\";
+            System.Configuration.ConfigurationManager.AppSettings["WorkingDirectory"] = ABSciex.Utils.StoryUnitTestIO.ParagonSupportFile.WorkingDirectory;
+            System.Configuration.ConfigurationManager.AppSettings["WorkflowDirectory"] = ABSciex.Utils.StoryUnitTestIO.ParagonSupportFile.WorkflowDirectory;
+            System.Configuration.ConfigurationManager.AppSettings["DataDictionary"] = ABSciex.Utils.StoryUnitTestIO.ParagonSupportFile.DataDictionaryFile;
+            System.Configuration.ConfigurationManager.AppSettings["SearchResourceDirectory"] = ABSciex.Utils.StoryUnitTestIO.ParagonSupportFile.Path + "FASTASupport" + Path.DirectorySeparatorChar;
             System.Configuration.ConfigurationManager.AppSettings["Crypted"] = "true";
         }
 

@@ -3,13 +3,10 @@ using System.Xml;
 using System.Collections;
 using System.Collections.Generic;
 
-using BelmeVan.ProteinObjects;
-using BelmeVan.Utils;
-using Util = BelmeVan.Utils.StoryUnitTestIO.ParagonFileUtil;
+using ABSciex.ProteinObjects;
+using ABSciex.Utils;
 using System.Security.Cryptography;
 using System.Security;
-using DS = Utility;
-using NUnit.Framework;
 
 namespace ABI.ProteinPilot.WorkflowEngine
 {
