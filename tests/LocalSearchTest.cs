@@ -60,22 +60,103 @@ namespace ABI.ProteinPilot.WorkflowEngine
 				.Concat(Directory.GetFiles(ParagonSupportFile.WorkingDirectory, "*_" + id + "_*.*")).ToArray();
 		}
 
+		static bool BackendRunningFor(string id)
+		{
+			foreach (string dir in Directory.GetDirectories("/proc"))
+			{
+				try
+				{
+					if (File.ReadAllText(dir + "/cmdline").Contains("_" + id + "_"))
+					{
+						return true;
+					}
+				}
+				catch (IOException)
+				{
+				}
+			}
+			return false;
+		}
+
+		static void WaitFor(System.Func<bool> condition)
+		{
+			for (int i = 0; i < 200 && !condition(); ++i)
+			{
+				Thread.Sleep(100);
+			}
+			Assert.IsTrue(condition());
+		}
+
 		[Test]
 		public void SearchRunsToItsEndAndIsDeleted()
 		{
 			string id = StartSearch(Method("Trypsin"), "test_peak_list_small.xml");
 			Assert.AreEqual(Task.TaskState.Finished, WaitForEnd(id), _engine.GetErrorLogForSearch(id));
 
-			StringAssert.Contains("<Protein accession=\"MIX24_", _engine.LoadFullProGroupResultXML(id));
-			StringAssert.Contains("<td>MIX24_", _engine.LoadFullProGroupReport(id));
+			string resultXML = _engine.LoadFullProGroupResultXML(id);
+			StringAssert.Contains("<Protein accession=\"MIX24_", resultXML);
+			Assert.AreEqual(ParagonSupportFile.WorkingDirectory + "result_" + id + ".xml", _engine.GetProGroupResultXMLFileName(id));
+			byte[] chunk = new byte[1 << 20];
+			int n = _engine.LoadProGroupResultXMLChunk(id, chunk.Length, ref chunk);
+			Assert.AreEqual(resultXML, System.Text.Encoding.UTF8.GetString(chunk, 0, n).TrimStart('\uFEFF'));
+			string report = _engine.LoadFullProGroupReport(id);
+			StringAssert.Contains("<td>MIX24_", report);
+			n = _engine.LoadProGroupReportChunk(id, chunk.Length, ref chunk);
+			Assert.AreEqual(report, System.Text.Encoding.UTF8.GetString(chunk, 0, n).TrimStart('\uFEFF'));
 			string[] pspep = _engine.LoadPSPEP(id);
 			Assert.AreEqual(1, pspep.Length);
 			StringAssert.StartsWith("FDR_" + id + ".csv;Proteins,Decoys,FDR", pspep[0]);
-			CollectionAssert.AreEquivalent(new[] { "taglet", "fraglet", "progroup", "focusing" }, _engine.GetSearchTaskStats(id).Tasks.Select(t => t.Name));
-			Assert.IsTrue(_engine.GetSearchTaskStats(id).Tasks.All(t => t.StopTime >= t.StartTime && t.StartTime.Year > 2000));
+			TaskStatistics stats = _engine.GetSearchTaskStats(id);
+			CollectionAssert.AreEquivalent(new[] { "taglet", "focusing", "fraglet", "progroup" }, stats.Tasks.Select(t => t.Name));
+			Assert.IsTrue(stats.Tasks.All(t => t.StopTime >= t.StartTime && t.StartTime > System.DateTime.Today));
 
 			_engine.DeleteSearch(id);
 			Assert.AreEqual(Task.TaskState.None, _engine.IsSearchFinished(id));
+			CollectionAssert.IsEmpty(SearchFiles(id));
+		}
+
+		[Test]
+		public void FailingBackendEndsTheSearchInErrorAndItIsArchived()
+		{
+			UISettings method = Method("None");
+			method.SearchResources = "Nonexistent";
+			string id = StartSearch(method, "test_peak_list_small.xml");
+			Assert.AreEqual(Task.TaskState.Error, WaitForEnd(id));
+			string log = _engine.GetErrorLogForSearch(id);
+			StringAssert.StartsWith("taglet.exe - ", log);
+			StringAssert.EndsWith("Exit code:1", log);
+
+			_engine.DeleteSearch(id);
+			string archive = ParagonSupportFile.WorkingDirectory + "search_" + id + ".7z";
+			WaitFor(() => SearchFiles(id).SequenceEqual(new[] { archive }));
+			File.Delete(archive);
+		}
+
+		[Test]
+		public void KeptSearchIsArchivedWithItsResults()
+		{
+			string id = StartSearch(Method("None"), "test_peak_list_small.xml");
+			Assert.AreEqual(Task.TaskState.Finished, WaitForEnd(id));
+			_engine.ForceKeepResults = true;
+			_engine.DeleteSearch(id);
+			string archive = ParagonSupportFile.WorkingDirectory + "search_" + id + ".7z";
+			WaitFor(() => SearchFiles(id).SequenceEqual(new[] { archive }));
+			System.Diagnostics.Process list = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("7za", "l \"" + archive + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+			StringAssert.Contains("result_" + id + ".xml", list.StandardOutput.ReadToEnd());
+			File.Delete(archive);
+		}
+
+		[Test]
+		public void DeletedRunningSearchEndsItsBackends()
+		{
+			string id = StartSearch(Method("Trypsin"), "test_peak_list.xml", "test_peak_list_small.xml");
+			while (_engine.IsSearchFinished(id) != Task.TaskState.Running)
+			{
+				Thread.Sleep(10);
+			}
+			_engine.DeleteSearch(id);
+			Assert.AreEqual(Task.TaskState.None, _engine.IsSearchFinished(id));
+			WaitFor(() => !BackendRunningFor(id));
 			CollectionAssert.IsEmpty(SearchFiles(id));
 		}
 	}

@@ -637,7 +637,8 @@ namespace ABI.ProteinPilot.WorkflowEngine
                 if (i >= 0)
                 {
                     Search search = _searches[i];
-                    search.state = finalState = Task.TaskState.Terminated;
+                    finalState = search.state;
+                    search.state = Task.TaskState.Terminated;
 
                     foreach (IWorkflow workflow in search.Workflows)
                     {
@@ -796,7 +797,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
                     {
                         byte[] buffer = new byte[65536];
                         File.Move(txtFile, txtFile + ".tmp");
-                        using (ocfstream os = new ocfstream(txtFile, true))
+                        using (ocfstream os = new ocfstream(txtFile, false))
                         {
                             using (icfstream fs = new icfstream(txtFile + ".tmp"))
                             {

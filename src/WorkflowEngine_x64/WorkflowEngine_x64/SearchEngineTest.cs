@@ -82,9 +82,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
             Thread.Sleep(1000);
             foreach (Process process in Process.GetProcesses())
             {
-                if (process.ProcessName.EndsWith("taglet") ||
-                    process.ProcessName.EndsWith("fraglet") ||
-                    process.ProcessName.EndsWith("progroup"))
+                if (IsSearchPrimitive(process))
                 {
                     Assert.Fail("Search primitive running at start of test.");
                 }
@@ -124,9 +122,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
                     int numProcesses = 0;
                     foreach (Process process in processes)
                     {
-                        if (process.ProcessName.EndsWith("taglet") ||
-                            process.ProcessName.EndsWith("fraglet") ||
-                            process.ProcessName.EndsWith("progroup"))
+                        if (IsSearchPrimitive(process))
                         {
                             numProcesses++;
                         }
@@ -185,9 +181,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
                     int numProcesses = 0;
                     foreach (Process process in processes)
                     {
-                        if (process.ProcessName.EndsWith("taglet") ||
-                            process.ProcessName.EndsWith("fraglet") ||
-                            process.ProcessName.EndsWith("progroup"))
+                        if (IsSearchPrimitive(process))
                         {
                             numProcesses++;
                         }
@@ -269,9 +263,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
                     int numProcesses = 0;
                     foreach (Process process in processes)
                     {
-                        if (process.ProcessName.EndsWith("taglet") ||
-                            process.ProcessName.EndsWith("fraglet") ||
-                            process.ProcessName.EndsWith("progroup"))
+                        if (IsSearchPrimitive(process))
                         {
                             numProcesses++;
                         }
@@ -312,9 +304,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
                     Process[] processes = Process.GetProcesses();
                     foreach (Process process in processes)
                     {
-                        if (process.ProcessName.EndsWith("taglet") ||
-                            process.ProcessName.EndsWith("fraglet") ||
-                            process.ProcessName.EndsWith("progroup"))
+                        if (IsSearchPrimitive(process))
                         {
                             foundChild = true;
                             break;
@@ -337,12 +327,28 @@ namespace ABI.ProteinPilot.WorkflowEngine
             //fail if search primitives are still running after termination
             foreach (Process process in Process.GetProcesses())
             {
-                if (process.ProcessName.EndsWith("taglet") ||
-                    process.ProcessName.EndsWith("fraglet") ||
-                    process.ProcessName.EndsWith("progroup"))
+                if (IsSearchPrimitive(process))
                 {
                     Assert.Fail("Search primitive running at start of test: " + process.ProcessName);
                 }
+            }
+        }
+
+        /// <summary>
+        /// A running taglet, fraglet or progroup. Under Mono a managed program's ProcessName is mono's, and it is
+        /// read when asked for: the program is named by the command line, and a process that has exited is none.
+        /// </summary>
+        private static bool IsSearchPrimitive(Process process)
+        {
+            try
+            {
+                string commandLine = File.ReadAllText("/proc/" + process.Id + "/cmdline");
+                return Array.Exists(new[] { "taglet", "fraglet", "progroup" },
+                    name => process.ProcessName.EndsWith(name) || commandLine.Contains(name + ".exe\0"));
+            }
+            catch (Exception)
+            {
+                return false;
             }
         }
 

@@ -227,7 +227,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 						iSharedDataAcquired = _semaphore.WaitOne(1000);
 					}
 					
-					t.ActualNumThreads = 1;
+					t.ActualNumThreads = iSharedDataAcquired ? 1 : 0;
 					while (iSharedDataAcquired && t.ActualNumThreads < t.PreferredNumThreads)
 					{
 						iSharedDataAcquired = _semaphore.WaitOne(1);
