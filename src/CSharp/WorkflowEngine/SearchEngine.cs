@@ -1405,7 +1405,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
           foreach (QuantLabelSetting qls in settings.QuantLabelSettings)
           {
             if (qls.CorrFactorMinus2 < 0 || qls.CorrFactorMinus1 < 0
-              || qls.CorrFactorPlus1 < 0 || qls.CorrFactorPlus1 < 0 )
+              || qls.CorrFactorPlus1 < 0 || qls.CorrFactorPlus2 < 0 )
               throw new System.ArgumentException("All impurities for each reagent should not be negative.");
             float sum = qls.CorrFactorMinus2 + qls.CorrFactorMinus1 + qls.CorrFactorPlus1 + qls.CorrFactorPlus2;
             if (sum < 0 || sum > 100)
