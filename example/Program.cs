@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Runtime.Remoting.Channels;
 using System.Threading;
 using ABI.ProteinPilot.WorkflowEngine;
 using ABSciex.ProteinObjects;
@@ -8,41 +9,66 @@ using ABSciex.ProteinObjects;
 namespace ABI.ProteinPilot.WorkflowEngine.Example
 {
 	/// <summary>
-	/// The host program's part of a local search, from the command line:
-	///   Example.exe [-keep] method.xml peaklist.xml...   runs a search and prints its results
-	///   Example.exe -databases                           lists the search databases
-	///   Example.exe -list "Instrument"                   lists the options of a method setting
+	/// The host program's part of a search, from the command line:
+	///   Example.exe [-server host:port] [-keep] method.xml peaklist.xml...   runs a search and prints its results
+	///   Example.exe [-server host:port] -databases                         lists the search databases
+	///   Example.exe [-server host:port] -list "Instrument"                 lists the options of a method setting
+	///   Example.exe -install host:port                                     downloads and starts the server's installer
+	///   Example.exe -node [settings file]                                  runs tasks of a server with Grid=true (Node.config)
 	/// </summary>
 	static class Program
 	{
 		static int Main(string[] args)
 		{
 			Directory.CreateDirectory(ConfigurationManager.AppSettings["WorkingDirectory"]);
-			SearchEngine engine = SearchEngine.CreateLocal();
+			SearchEngine engine = null;
 			try
 			{
-				switch (args.Length > 0 ? args[0] : "")
+				for (int i = 0; i < args.Length; ++i)
 				{
-					case "-databases":
-						Console.WriteLine(string.Join(Environment.NewLine, (object[])engine.GetSearchResources()));
-						return 0;
-					case "-list":
-						Console.WriteLine(string.Join(Environment.NewLine, engine.GetUserInputList(args[1]).GetAllNames()));
-						return 0;
-					case "-keep":
-						engine.ForceKeepResults = true;
-						return Search(engine, args, 1);
-					case "":
-						Console.Error.WriteLine("Example.exe [-keep] method.xml peaklist.xml... | -databases | -list \"<setting>\"");
-						return 2;
-					default:
-						return Search(engine, args, 0);
+					switch (args[i])
+					{
+						case "-server":
+							ChannelServices.RegisterChannel(Server.BinaryChannel(0), false);
+							engine = SearchEngine.CreateRemote(args[++i]);
+							break;
+						case "-install":
+							SearchEngine.Install(args[i + 1]);
+							return 0;
+						case "-node":
+							AppDomain node = AppDomain.CreateDomain("grid node", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = i + 1 < args.Length ? args[i + 1] : "Node.config" });
+							node.DoCallBack(StartNode);
+							return 0;
+						case "-databases":
+							Console.WriteLine(string.Join(Environment.NewLine, (object[])(engine ?? SearchEngine.CreateLocal()).GetSearchResources()));
+							return 0;
+						case "-list":
+							Console.WriteLine(string.Join(Environment.NewLine, (engine ?? SearchEngine.CreateLocal()).GetUserInputList(args[i + 1]).GetAllNames()));
+							return 0;
+						case "-keep":
+							(engine = engine ?? SearchEngine.CreateLocal()).ForceKeepResults = true;
+							break;
+						default:
+							return Search(engine ?? SearchEngine.CreateLocal(), args, i);
+					}
 				}
+				Console.Error.WriteLine("Example.exe [-server host:port] [-keep] method.xml peaklist.xml... | -databases | -list \"<setting>\" | -install host:port | -node [settings]");
+				return 2;
 			}
 			finally
 			{
 				SearchEngine.ShutdownLocalInstance();
 			}
+		}
+
+		/// <summary>
+		/// A grid node: the TaskRunner of this domain fetches its tasks from the WorkflowRunner at WorkflowRunnerAddress.
+		/// </summary>
+		static void StartNode()
+		{
+			Directory.CreateDirectory(ConfigurationManager.AppSettings["WorkingDirectory"]);
+			ChannelServices.RegisterChannel(Server.BinaryChannel(0), false);
+			TaskRunner.Init();
 		}
 
 		static int Search(SearchEngine engine, string[] args, int first)

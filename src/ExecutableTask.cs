@@ -16,8 +16,8 @@ namespace ABI.ProteinPilot.WorkflowEngine
 	[Serializable]
 	public class ExecutableTask : Task
 	{
-		Process _process = null;
-		readonly ProcessStartInfo _si = new ProcessStartInfo();
+		[NonSerialized] Process _process = null;
+		[NonSerialized] ProcessStartInfo _si;
 
 		DateTime _timeStart = DateTime.MinValue;
 		DateTime _timeStop = DateTime.MinValue;
@@ -115,6 +115,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
         /// </summary>
         public override void Run()
         {
+	        _si = new ProcessStartInfo();
 	        if (State == TaskState.Terminated) return;
 	        try
 	        {

@@ -39,6 +39,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
     private static string errorPrefix = "An error has been found in this method.\nPlease edit the method before starting the search.\nDetails:\n";
     private static string fixedErrorPrefix = "One or more errors have been found in this method.\nUnrecognized values have been replaced with application defaults.  Please verify and click Save to commit the changes.\nDetails:\n";
 
+    [Serializable]
     public struct PeakListInfo
     {
       public const string XMLTag = "PEAKLISTINFO";
