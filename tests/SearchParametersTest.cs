@@ -18,9 +18,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 		[SetUp]
 		public void SetUp()
 		{
-			ConfigurationManager.AppSettings["WorkingDirectory"] = ParagonSupportFile.WorkingDirectory;
-			ConfigurationManager.AppSettings["WorkflowDirectory"] = ParagonSupportFile.WorkflowDirectory;
-			ConfigurationManager.AppSettings["SearchResourceDirectory"] = ParagonSupportFile.Path + "FASTASupport" + Path.DirectorySeparatorChar;
+			ParagonFileUtil.SetSearchDirectories();
 			ConfigurationManager.AppSettings["Crypted"] = "true";
 		}
 

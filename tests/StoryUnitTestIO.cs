@@ -63,6 +63,16 @@ namespace ABSciex.Utils.StoryUnitTestIO
 		}
 
 		/// <summary>
+		/// Points the settings at the test run's directories, with the FASTASupport databases.
+		/// </summary>
+		public static void SetSearchDirectories()
+		{
+			ConfigurationManager.AppSettings["WorkingDirectory"] = ParagonSupportFile.WorkingDirectory;
+			ConfigurationManager.AppSettings["WorkflowDirectory"] = ParagonSupportFile.WorkflowDirectory;
+			ConfigurationManager.AppSettings["SearchResourceDirectory"] = ParagonSupportFile.Path + "FASTASupport" + Path.DirectorySeparatorChar;
+		}
+
+		/// <summary>
 		/// Keeps the settings of the test run, for RestoreProteinPilotConfig.
 		/// </summary>
 		public static void SubstituteProteinPilotConfig(string location)
