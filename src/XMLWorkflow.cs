@@ -8,7 +8,6 @@ namespace ABI.ProteinPilot.WorkflowEngine
 	/// <summary>
 	/// A workflow defined in Workflows.xml: a workflow element with its task elements.
 	/// </summary>
-	[Serializable]
 	public class XMLWorkflow : IWorkflow
 	{
 		readonly string _xmlID;

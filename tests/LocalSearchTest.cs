@@ -148,10 +148,11 @@ namespace ABI.ProteinPilot.WorkflowEngine
 		public void DeletedRunningSearchEndsItsBackends()
 		{
 			string id = StartSearch(Method("Trypsin"), "test_peak_list.xml", "test_peak_list_small.xml");
-			while (_engine.IsSearchFinished(id) != Task.TaskState.Running)
+			while (_engine.IsSearchFinished(id) == Task.TaskState.Idle)
 			{
 				Thread.Sleep(10);
 			}
+			Assert.AreEqual(Task.TaskState.Running, _engine.IsSearchFinished(id));
 			_engine.DeleteSearch(id);
 			Assert.AreEqual(Task.TaskState.None, _engine.IsSearchFinished(id));
 			WaitFor(() => !BackendRunningFor(id));
