@@ -53,6 +53,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 			Assert.AreEqual("3", (string)parameters.Element("PeakList").Element("FileNumber"));
 			StringAssert.EndsWith("24Mix Annotation FASTA V4.fasta", (string)parameters.Element("FASTAFileName"));
 			Assert.IsNotEmpty((string)parameters.Element("ParagonVersion"), "parameters filled to the end");
+			Assert.AreEqual("false", (string)parameters.Element("ChemicalDataEditedByUser"), "the shipped ParameterTranslation.xml is the embedded one");
 		}
 
 		static WorkflowXMLFactory Factory()
