@@ -18,36 +18,58 @@ namespace ABI.ProteinPilot.WorkflowEngine
 	[TestFixture]
 	public class RemoteEngineTest
 	{
+		static readonly string SettingsFile = ParagonSupportFile.WorkingDirectory + "remote_test.config";
+
+		[OneTimeSetUp]
+		public void RegisterChannel()
+		{
+			ChannelServices.RegisterChannel(Server.BinaryChannel(0), false);
+		}
+
 		static string Setting(string key, string value)
 		{
 			return "<add key=\"" + key + "\" value=\"" + value + "\" />";
 		}
 
-		[Test]
-		public void SearchRunsThroughARemoteEngine()
+		/// <summary>
+		/// Starts the stand-in server on a free loopback port with the test run's directories and the given settings.
+		/// </summary>
+		static Process StartServer(string settings, out int port)
 		{
 			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
 			free.Start();
-			int port = ((IPEndPoint)free.LocalEndpoint).Port;
+			port = ((IPEndPoint)free.LocalEndpoint).Port;
 			free.Stop();
-			string settings = ParagonSupportFile.WorkingDirectory + "remote_test.config";
-			File.WriteAllText(settings, "<configuration><appSettings>" + Setting("WorkflowDirectory", ParagonSupportFile.WorkflowDirectory)
+			File.WriteAllText(SettingsFile, "<configuration><appSettings>" + Setting("WorkflowDirectory", ParagonSupportFile.WorkflowDirectory)
 				+ Setting("WorkingDirectory", ParagonSupportFile.WorkingDirectory) + Setting("LifeCycleInterval", "100")
-				+ Setting("SearchResourceDirectory", ParagonSupportFile.Path + "FASTASupport" + Path.DirectorySeparatorChar) + "</appSettings></configuration>");
-			Process server = Process.Start(new ProcessStartInfo(ParagonFileUtil.GetExecutingAssemblyLocation() + "server.exe", port + " \"" + settings + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+				+ Setting("SearchResourceDirectory", ParagonSupportFile.Path + "FASTASupport" + Path.DirectorySeparatorChar) + settings + "</appSettings></configuration>");
+			Process server = Process.Start(new ProcessStartInfo(ParagonFileUtil.GetExecutingAssemblyLocation() + "server.exe", port + " \"" + SettingsFile + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+			StringAssert.StartsWith("Serving", server.StandardOutput.ReadLine());
+			return server;
+		}
+
+		static string StartSearch(SearchEngine engine, UISettings method)
+		{
+			string id = engine.CreateSearch();
+			string peakList = ParagonSupportFile.WorkingDirectory + "remote_test_peaklist.xml";
+			File.Copy(ParagonDataFile.Path + "test_peak_list_small.xml", peakList, true);
+			Assert.IsTrue(engine.AddPeakList(id, method, new SearchEngine.PeakListInfo { peakListFileName = peakList }));
+			engine.AddFinishTask(id, method);
+			return id;
+		}
+
+		[Test]
+		public void SearchRunsThroughARemoteEngine()
+		{
+			int port;
+			Process server = StartServer("", out port);
 			try
 			{
-				StringAssert.StartsWith("Serving", server.StandardOutput.ReadLine());
-				ChannelServices.RegisterChannel(Server.BinaryChannel(0), false);
 				SearchEngine engine = SearchEngine.CreateRemote("127.0.0.1:" + port);
 				Assert.Throws<InvalidOperationException>(() => VersionNumbers.Validate(new Version(0, 1)), "an engine of another version");
 
 				UISettings method = new UISettings { SearchResources = "24Mix Annotation FASTA V4" };
-				string id = engine.CreateSearch();
-				string peakList = ParagonSupportFile.WorkingDirectory + "remote_test_peaklist.xml";
-				File.Copy(ParagonDataFile.Path + "test_peak_list_small.xml", peakList, true);
-				Assert.IsTrue(engine.AddPeakList(id, method, new SearchEngine.PeakListInfo { peakListFileName = peakList }));
-				engine.AddFinishTask(id, method);
+				string id = StartSearch(engine, method);
 				Task.TaskState state;
 				while ((state = engine.IsSearchFinished(id)) == Task.TaskState.Idle || state == Task.TaskState.Submitted || state == Task.TaskState.Running)
 				{
@@ -62,7 +84,38 @@ namespace ABI.ProteinPilot.WorkflowEngine
 			finally
 			{
 				server.Kill();
-				File.Delete(settings);
+				File.Delete(SettingsFile);
+			}
+		}
+
+		[Test]
+		public void AGridNodeKeepsItsTaskWhileItReports()
+		{
+			int port;
+			Process server = StartServer(Setting("Grid", "true") + Setting("TaskRunnerLifeTimeInterval", "5000"), out port);
+			try
+			{
+				SearchEngine engine = SearchEngine.CreateRemote("127.0.0.1:" + port);
+				string id = StartSearch(engine, new UISettings { SearchResources = "24Mix Annotation FASTA V4" });
+				WorkflowRunner runner = (WorkflowRunner)Activator.GetObject(typeof(WorkflowRunner), "http://127.0.0.1:" + port + "/WorkflowRunner.SOAP");
+				TaskRunner.TaskRunnerInfo first = new TaskRunner.TaskRunnerInfo(1) { MachineName = "nodeA" };
+				TaskRunner.TaskRunnerInfo second = new TaskRunner.TaskRunnerInfo(1) { MachineName = "nodeB" };
+				first.States[0].Reset();
+				second.States[0].Reset();
+				Task handed = runner.Report(first)[0];
+				first.States[0].ID = handed.TaskID;
+				first.States[0].State = Task.TaskState.Running;
+				for (int i = 0; i < 2; ++i)
+				{
+					Assert.IsNull(runner.Report(second)[0], "the first node's task, handed again");
+					runner.Report(first);
+				}
+				engine.DeleteSearch(id);
+			}
+			finally
+			{
+				server.Kill();
+				File.Delete(SettingsFile);
 			}
 		}
 	}

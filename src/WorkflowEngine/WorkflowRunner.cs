@@ -199,6 +199,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
         {
             if (!_isRunning)
                 return;
+            runnerInfo.TicksSinceLastUpdate = Environment.TickCount;
 
             int runnerIndex = -1;
             // first remove old runners
