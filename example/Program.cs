@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Net;
 using System.Runtime.Remoting.Channels;
 using System.Threading;
 using ABI.ProteinPilot.WorkflowEngine;
@@ -43,7 +44,13 @@ namespace ABI.ProteinPilot.WorkflowEngine.Example
 							Console.WriteLine(string.Join(Environment.NewLine, (object[])(engine ?? SearchEngine.CreateLocal()).GetSearchResources()));
 							return 0;
 						case "-list":
-							Console.WriteLine(string.Join(Environment.NewLine, (engine ?? SearchEngine.CreateLocal()).GetUserInputList(args[i + 1]).GetAllNames()));
+							UserInputList list = (engine ?? SearchEngine.CreateLocal()).GetUserInputList(args[i + 1]);
+							if (list == null)
+							{
+								Console.Error.WriteLine("No option list named \"" + args[i + 1] + "\" exists.");
+								return 1;
+							}
+							Console.WriteLine(string.Join(Environment.NewLine, list.GetAllNames()));
 							return 0;
 						case "-keep":
 							(engine = engine ?? SearchEngine.CreateLocal()).ForceKeepResults = true;
@@ -54,6 +61,12 @@ namespace ABI.ProteinPilot.WorkflowEngine.Example
 				}
 				Console.Error.WriteLine("Example.exe [-server host:port] [-keep] method.xml peaklist.xml... | -databases | -list \"<setting>\" | -install host:port | -node [settings]");
 				return 2;
+			}
+			catch (Exception e) when (e is ArgumentException || e is WebException)
+			{
+				// a server name that is empty, or where no server answers
+				Console.Error.WriteLine(e.Message);
+				return 1;
 			}
 			finally
 			{
