@@ -103,7 +103,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
             try
             {
                 if(_process == null) return;
-                StandardOutput = _process.StandardOutput.ReadLine();
+                StandardOutput = _process.StandardOutput.ReadToEnd();
             }
             catch
             { //ignore exception

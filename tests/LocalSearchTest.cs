@@ -145,6 +145,44 @@ namespace ABI.ProteinPilot.WorkflowEngine
 		}
 
 		[Test]
+		public void FailedCallsAreRecordedAndHalfBuiltParametersAreNotUsed()
+		{
+			Assert.AreEqual("", _engine.LoadFullProGroupReport("0"));
+			StringAssert.StartsWith("Could not", _engine.CurrentError);
+			string copy = ParagonSupportFile.WorkingDirectory + "copy_unknown_instrument.xml";
+			File.Copy(ParagonDataFile.Path + "test_peak_list_small.xml", copy, true);
+			string id = _engine.CreateSearch();
+			Assert.IsFalse(_engine.AddPeakList(id, Method("Trypsin"), new SearchEngine.PeakListInfo { peakListFileName = copy, instrumentType = "No such instrument" }));
+			_engine.DeleteSearch(id);
+			File.Delete(copy);
+		}
+
+		[Test]
+		public void ChunksComeFromTheSearchAskedFor()
+		{
+			byte[] chunk = new byte[2];
+			foreach (string id in new[] { "aa", "bb" })
+			{
+				File.WriteAllText(ParagonSupportFile.WorkingDirectory + "result_" + id + ".htm", id + id);
+				File.WriteAllText(ParagonSupportFile.WorkingDirectory + "result_" + id + ".xml", id + id);
+				_engine.LoadProGroupReportChunk(id, 2, ref chunk);
+				Assert.AreEqual(id, System.Text.Encoding.ASCII.GetString(chunk), "report");
+				_engine.LoadProGroupResultXMLChunk(id, 2, ref chunk);
+				Assert.AreEqual(id, System.Text.Encoding.ASCII.GetString(chunk), "result XML");
+			}
+		}
+
+		[Test]
+		public void TaskWithMuchOutputRunsToItsEnd()
+		{
+			File.WriteAllText(ParagonSupportFile.WorkingDirectory + "much_output.txt", string.Join("\n", Enumerable.Repeat("line", 100000)));
+			ExecutableTask cat = new ExecutableTask("cat") { Command = string.Concat(Enumerable.Repeat("../", 30)) + "bin/cat", Parameters = "much_output.txt", Output = "none" };
+			Thread run = new Thread(cat.Run) { IsBackground = true };
+			run.Start();
+			Assert.IsTrue(run.Join(20000), "the task waits on its output");
+		}
+
+		[Test]
 		public void DeletedRunningSearchEndsItsBackends()
 		{
 			string id = StartSearch(Method("Trypsin"), "test_peak_list.xml", "test_peak_list_small.xml");

@@ -164,7 +164,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 		[Test]
 		public void PeakListInfoReadsWhatItWrites()
 		{
-			SearchEngine.PeakListInfo info = new SearchEngine.PeakListInfo { peakListFileName = "a&b.xml", originalFileName = "run <1>.wiff", rawDataFileName = "run.raw", lcmsFeaturesFileName = "f.xml", totalPeakListCount = 9, partNumber = 2, fileNumber = 3, nonEmptyPeakListCount = 8, instrumentType = "QSTAR ESI", originalFileAuxillaryInfo = "aux" };
+			SearchEngine.PeakListInfo info = new SearchEngine.PeakListInfo { peakListFileName = "a&b.xml", originalFileName = "run <1>.wiff", rawDataFileName = "run \"A&B\".raw", lcmsFeaturesFileName = "f.xml", totalPeakListCount = 9, partNumber = 2, fileNumber = 3, nonEmptyPeakListCount = 8, instrumentType = "QSTAR \"ESI\"", originalFileAuxillaryInfo = "aux & more" };
 			XmlReader xml = XmlReader.Create(new StringReader(info.ToXMLString()));
 			xml.MoveToContent();
 			SearchEngine.PeakListInfo read = new SearchEngine.PeakListInfo();

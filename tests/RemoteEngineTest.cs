@@ -31,21 +31,32 @@ namespace ABI.ProteinPilot.WorkflowEngine
 			return "<add key=\"" + key + "\" value=\"" + value + "\" />";
 		}
 
-		/// <summary>
-		/// Starts the stand-in server on a free loopback port with the test run's directories and the given settings.
-		/// </summary>
-		static Process StartServer(string settings, out int port)
+		static int FreePort()
 		{
 			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
 			free.Start();
-			port = ((IPEndPoint)free.LocalEndpoint).Port;
+			int port = ((IPEndPoint)free.LocalEndpoint).Port;
 			free.Stop();
+			return port;
+		}
+
+		/// <summary>
+		/// Starts the stand-in server on the loopback port with the test run's directories and the given settings.
+		/// </summary>
+		static Process StartServer(string settings, int port)
+		{
 			File.WriteAllText(SettingsFile, "<configuration><appSettings>" + Setting("WorkflowDirectory", ParagonSupportFile.WorkflowDirectory)
 				+ Setting("WorkingDirectory", ParagonSupportFile.WorkingDirectory) + Setting("LifeCycleInterval", "100")
 				+ Setting("SearchResourceDirectory", ParagonSupportFile.Path + "FASTASupport" + Path.DirectorySeparatorChar) + settings + "</appSettings></configuration>");
 			Process server = Process.Start(new ProcessStartInfo(ParagonFileUtil.GetExecutingAssemblyLocation() + "server.exe", port + " \"" + SettingsFile + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
 			StringAssert.StartsWith("Serving", server.StandardOutput.ReadLine());
 			return server;
+		}
+
+		static void StartNode()
+		{
+			ChannelServices.RegisterChannel(Server.BinaryChannel(0), false);
+			TaskRunner.Init();
 		}
 
 		static string StartSearch(SearchEngine engine, UISettings method)
@@ -61,8 +72,8 @@ namespace ABI.ProteinPilot.WorkflowEngine
 		[Test]
 		public void SearchRunsThroughARemoteEngine()
 		{
-			int port;
-			Process server = StartServer("", out port);
+			int port = FreePort();
+			Process server = StartServer("", port);
 			try
 			{
 				SearchEngine engine = SearchEngine.CreateRemote("127.0.0.1:" + port);
@@ -91,8 +102,8 @@ namespace ABI.ProteinPilot.WorkflowEngine
 		[Test]
 		public void AGridNodeKeepsItsTaskWhileItReports()
 		{
-			int port;
-			Process server = StartServer(Setting("Grid", "true") + Setting("TaskRunnerLifeTimeInterval", "5000"), out port);
+			int port = FreePort();
+			Process server = StartServer(Setting("Grid", "true") + Setting("TaskRunnerLifeTimeInterval", "5000"), port);
 			try
 			{
 				SearchEngine engine = SearchEngine.CreateRemote("127.0.0.1:" + port);
@@ -117,6 +128,51 @@ namespace ABI.ProteinPilot.WorkflowEngine
 				server.Kill();
 				File.Delete(SettingsFile);
 			}
+		}
+
+		[Test]
+		public void AGridNodeStartedBeforeItsServerRunsItsTasks()
+		{
+			int port = FreePort();
+			File.WriteAllText(SettingsFile + ".node", "<configuration><appSettings>" + Setting("Grid", "true") + Setting("LifeCycleInterval", "100")
+				+ Setting("WorkflowRunnerAddress", "http://127.0.0.1:" + port + "/WorkflowRunner.SOAP") + Setting("WorkingDirectory", ParagonSupportFile.WorkingDirectory) + "</appSettings></configuration>");
+			AppDomain node = AppDomain.CreateDomain("grid node", null, new AppDomainSetup { ApplicationBase = ParagonFileUtil.GetExecutingAssemblyLocation(), ConfigurationFile = SettingsFile + ".node" });
+			node.DoCallBack(StartNode);
+			Thread.Sleep(500);
+			Process server = StartServer(Setting("Grid", "true"), port);
+			try
+			{
+				SearchEngine engine = SearchEngine.CreateRemote("127.0.0.1:" + port);
+				string id = StartSearch(engine, new UISettings { SearchResources = "24Mix Annotation FASTA V4" });
+				for (int i = 0; i < 400 && engine.IsSearchFinished(id) != Task.TaskState.Finished; ++i)
+				{
+					Thread.Sleep(50);
+				}
+				Assert.AreEqual(Task.TaskState.Finished, engine.IsSearchFinished(id), "the node reports no more");
+				engine.DeleteSearch(id);
+			}
+			finally
+			{
+				server.Kill();
+				node.DoCallBack(TaskRunner.Terminate);
+				AppDomain.Unload(node);
+				File.Delete(SettingsFile);
+				File.Delete(SettingsFile + ".node");
+			}
+		}
+
+		[Test]
+		public void FilesPassOnlyWithinTheWorkingDirectory()
+		{
+			ParagonFileUtil.SetSearchDirectories();
+			WorkflowRunner runner = new WorkflowRunner();
+			string outside = Path.GetTempPath() + "outside_working_directory.txt";
+			File.WriteAllText(outside, "outside");
+			runner.PushFile(new TaskRunner.TaskRunnerInfo(0), outside, "pushed");
+			Assert.AreEqual("outside", File.ReadAllText(outside), "written outside");
+			Assert.AreEqual("pushed", runner.PullFile(null, "../outside_working_directory.txt"), "read outside");
+			File.Delete(outside);
+			File.Delete(ParagonSupportFile.WorkingDirectory + "outside_working_directory.txt");
 		}
 	}
 }

@@ -49,6 +49,8 @@ namespace ABI.ProteinPilot.WorkflowEngine
 
         private FileStream _progroupXML_stream;
         private FileStream _progroup_stream;
+        private string _progroupXML_stream_id;
+        private string _progroup_stream_id;
 
         private bool m_force_keep_results = false;
 
@@ -187,6 +189,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
                     }
                     else
                     {
+                        _submittedTasks.RemoveAt(j);
                         task.State = Task.TaskState.Idle;
                         _tasks.Add(task);
                     }
@@ -317,7 +320,6 @@ namespace ABI.ProteinPilot.WorkflowEngine
                         _tasks.RemoveAt(i);
                         task.State = Task.TaskState.Submitted;
                         search.state = Task.TaskState.Running;
-                        ++i;
                         break;
                     }
                 }
@@ -383,7 +385,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
         {
             string dir = SearchEngine.workingDirectory();
             string data;
-            using (StreamReader sr = new StreamReader(dir + filename))
+            using (StreamReader sr = new StreamReader(dir + Path.GetFileName(filename)))
             {
                 data = sr.ReadToEnd();
             }
@@ -392,7 +394,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 
         public Task[] PushFile(TaskRunner.TaskRunnerInfo info, string filename, string data)
         {
-            using (StreamWriter sw = new StreamWriter(filename))
+            using (StreamWriter sw = new StreamWriter(SearchEngine.workingDirectory() + Path.GetFileName(filename)))
             {
                 sw.Write(data);
             }
@@ -576,8 +578,11 @@ namespace ABI.ProteinPilot.WorkflowEngine
 
         public int LoadProGroupReportChunk(string id, int chunkSize, ref byte[] data)
         {
-            if (_progroup_stream == null)
+            if (_progroup_stream == null || _progroup_stream_id != id)
             {
+                if (_progroup_stream != null)
+                    _progroup_stream.Close();
+                _progroup_stream_id = id;
                 string dir = SearchEngine.workingDirectory();
                 string resultFile = dir + "result_" + id + ".htm";
                 _progroup_stream = new FileStream(resultFile, FileMode.Open, FileAccess.Read, FileShare.Read, chunkSize);
@@ -611,8 +616,11 @@ namespace ABI.ProteinPilot.WorkflowEngine
 
         public int LoadProGroupResultXMLChunk(string id, int chunkSize, ref byte[] data)
         {
-            if (_progroupXML_stream == null)
+            if (_progroupXML_stream == null || _progroupXML_stream_id != id)
             {
+                if (_progroupXML_stream != null)
+                    _progroupXML_stream.Close();
+                _progroupXML_stream_id = id;
                 string resultFile = GetProGroupResultXMLFileName(id);
                 _progroupXML_stream = new icfstream(resultFile, chunkSize);
 
@@ -790,10 +798,10 @@ namespace ABI.ProteinPilot.WorkflowEngine
             if (ForceKeepResults || (compressResults != null && compressResults == "true") || searchState == Task.TaskState.Error)
             {
                 string dir = SearchEngine.workingDirectory();
-                // 1. in-place decrypting all text files
+                // 1. in-place decrypting all text files of the search
                 if (ConfigurationManager.AppSettings["Crypted"] == null || ConfigurationManager.AppSettings["Crypted"] == "true")
                 {
-                    string[] txtFiles = Directory.GetFiles(dir, "*.txt");
+                    string[] txtFiles = Directory.GetFiles(dir, "*_" + id + ".txt").Concat(Directory.GetFiles(dir, "*_" + id + "_*.txt")).ToArray();
                     foreach (string txtFile in txtFiles)
                     {
                         byte[] buffer = new byte[65536];
@@ -870,7 +878,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 
         public static void Start()
         {
-            if (_listener == null)
+            if (_listener == null || !_listener.IsAlive)
             {
                 _listener = new Thread(listen);
             }

@@ -100,16 +100,16 @@ namespace ABI.ProteinPilot.WorkflowEngine
         strXML.Append(string.Format(" peaklistfilename=\"{0}\"", ABSciex.ProteinObjects.Utils.ConvertToValidXMLNonMarkupDataString(this.peakListFileName)));
         strXML.Append(string.Format(" lcmsfeaturesfilename=\"{0}\"", ABSciex.ProteinObjects.Utils.ConvertToValidXMLNonMarkupDataString(this.lcmsFeaturesFileName)));
         strXML.Append(string.Format(" originalfilename=\"{0}\"", ABSciex.ProteinObjects.Utils.ConvertToValidXMLNonMarkupDataString(this.originalFileName)));
-        strXML.Append(string.Format(" originalfileauxillaryinfo=\"{0}\"", this.originalFileAuxillaryInfo));
+        strXML.Append(string.Format(" originalfileauxillaryinfo=\"{0}\"", ABSciex.ProteinObjects.Utils.ConvertToValidXMLNonMarkupDataString(this.originalFileAuxillaryInfo)));
         if (!string.IsNullOrEmpty(this.rawDataFileName))
         {
-          strXML.Append(string.Format(" rawdatafilename=\"{0}\"", this.rawDataFileName));
+          strXML.Append(string.Format(" rawdatafilename=\"{0}\"", ABSciex.ProteinObjects.Utils.ConvertToValidXMLNonMarkupDataString(this.rawDataFileName)));
         }
         strXML.Append(string.Format(" totalpeaklistcount=\"{0}\"", this.totalPeakListCount));
         strXML.Append(string.Format(" nonemptypeaklistcount=\"{0}\"", this.nonEmptyPeakListCount));
         strXML.Append(string.Format(" partnumber=\"{0}\"", this.partNumber));
         strXML.Append(string.Format(" filenumber=\"{0}\"", this.fileNumber));
-        strXML.Append(string.Format(" instrumenttype=\"{0}\"", this.instrumentType));
+        strXML.Append(string.Format(" instrumenttype=\"{0}\"", ABSciex.ProteinObjects.Utils.ConvertToValidXMLNonMarkupDataString(this.instrumentType)));
         strXML.Append("/>\n");
         return strXML.ToString();
       }
@@ -222,6 +222,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 					try
 					{
 						wr.Destroy();
+						break;
 					}
 					catch (Exception)
 					{
@@ -230,7 +231,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 						--retry;
 					}
 					
-				} while (wr == null && retry > 0);
+				} while (retry > 0);
 				
 				if (retry == 0)
 				{
@@ -310,6 +311,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 				try
 				{
 					search_id = wr.CreateSearch();
+					break;
 				}
 				catch (Exception)
 				{
@@ -318,7 +320,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 					--retry;
 				}
 				
-			} while (wr == null && retry > 0);
+			} while (retry > 0);
 
 			if (retry == 0)
 			{
@@ -362,6 +364,8 @@ namespace ABI.ProteinPilot.WorkflowEngine
 							ABSciex.ProteinObjects.SearchParameters parameters = CreateSearchParameters(uisettings
 																									, workflow.ParameterTemplate
 																									, peaklistInfo.instrumentType);
+							if (parameters == null)
+								return false;
 
 							parameters.SeparateSearches = true;
 
@@ -386,6 +390,8 @@ namespace ABI.ProteinPilot.WorkflowEngine
 						ABSciex.ProteinObjects.SearchParameters parameters = CreateSearchParameters(uisettings
 																								, workflow.ParameterTemplate
 																								, peaklistInfo.instrumentType);
+						if (parameters == null)
+							return false;
 
 						if (quantType != null)
 							foreach (ABSciex.ProteinObjects.QuantLabel ql in quantType.Labels)
@@ -406,6 +412,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 					}
 					
 					System.IO.File.Delete(peaklistInfo.peakListFileName);
+					break;
 				}
 				catch (Exception)
 				{
@@ -414,11 +421,12 @@ namespace ABI.ProteinPilot.WorkflowEngine
 					--retry;
 				}
 				
-			} while (wr == null && retry > 0);
+			} while (retry > 0);
 
 			if (retry == 0)
 			{
 				this.current_error = "Could not instantiate WorkflowRunner. The server is not accessible or running different version of WorkflowEngine.";
+				flag = false;
 			}
 
 			return flag;
@@ -440,6 +448,8 @@ namespace ABI.ProteinPilot.WorkflowEngine
 		public void AddFinishTask(string id, ABSciex.ProteinObjects.UISettings uisettings)
 		{
 			ABSciex.ProteinObjects.SearchParameters parameters = CreateSearchParameters(uisettings,	"param_template.xml", "");
+			if (parameters == null)
+				return;
 			ABSciex.ProteinObjects.QuantType quantType = UIT.GetQuantTypeByName(UIT.GetUserInputList("Sample type")[uisettings.SampleType].Value1);
 			parameters.QuantType = quantType;
 			if (quantType != null)
@@ -459,6 +469,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 						parameters.ProGroup.ReportFileName = Path.GetFileNameWithoutExtension(parameters.ProGroup.ReportFileName) + "_" + id + Path.GetExtension(parameters.ProGroup.ReportFileName);
 					}
 					wr.AddFinishTask(id, parameters);
+					break;
 				}
 				catch (Exception)
 				{
@@ -467,7 +478,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 					--retry;
 				}
 				
-			} while (wr == null && retry > 0);
+			} while (retry > 0);
 
 			if (retry == 0)
 			{
@@ -752,6 +763,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 
 					if (uisettings.MaxQuantLabels > 0)
 						parameters.MaxQuantLabels = uisettings.MaxQuantLabels;
+					break;
 				}
 				catch (Exception)
 				{
@@ -760,11 +772,12 @@ namespace ABI.ProteinPilot.WorkflowEngine
 					--retry;
 				}
 				
-			} while (wr == null && retry > 0);
+			} while (retry > 0);
 
 			if (retry == 0)
 			{
 				this.current_error = "Could not instantiate WorkflowRunner. The server is not accessible or running different version of WorkflowEngine.";
+				parameters = null;
 			}
 			
 			return parameters;
@@ -790,6 +803,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 				{
 					wr = this.GetWorkflowRunner(false);
 					flag = wr.IsSearchFinished(id);
+					break;
 				}
 				catch (Exception ex)
 				{
@@ -799,7 +813,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 					--retry;
 				}
 				
-			} while (wr == null && retry > 0);
+			} while (retry > 0);
 
 			if (retry == 0)
 			{
@@ -820,6 +834,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 				try
 				{
 					report = wr.LoadFullProGroupReport(workflow_id);
+					break;
 				}
 				catch (Exception)
 				{
@@ -828,7 +843,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 					--retry;
 				}
 				
-			} while (wr == null && retry > 0);
+			} while (retry > 0);
 
 			if (retry == 0)
 			{
@@ -849,6 +864,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 				try
 				{
 					retVal = wr.LoadProGroupReportChunk(workflow_id, chunk_size, ref data);
+					break;
 				}
 				catch (Exception)
 				{
@@ -857,7 +873,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 					--retry;
 				}
 				
-			} while (wr == null && retry > 0);
+			} while (retry > 0);
 
 			if (retry == 0)
 			{
@@ -878,6 +894,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 				try
 				{
 					report = wr.LoadFullProGroupResultXML(search_id);
+					break;
 				}
 				catch (Exception)
 				{
@@ -886,7 +903,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 					--retry;
 				}
 				
-			} while (wr == null && retry > 0);
+			} while (retry > 0);
 
 			if (retry == 0)
 			{
@@ -907,6 +924,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 				try
 				{
 					retVal = wr.LoadProGroupResultXMLChunk(search_id, chunk_size, ref data);
+					break;
 				}
 				catch (Exception)
 				{
@@ -915,7 +933,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 					--retry;
 				}
 				
-			} while (wr == null && retry > 0);
+			} while (retry > 0);
 
 			if (retry == 0)
 			{
@@ -951,7 +969,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 					continue;
 				}
 				return report;
-			} while (wr == null && retry > 0);
+			} while (retry > 0);
 
 			if (retry == 0)
 			{
@@ -972,6 +990,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 				try
 				{
 					pspep_reports = wr.LoadPSPEP(search_id);
+					break;
 				}
 				catch (Exception)
 				{
@@ -980,7 +999,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 					--retry;
 				}
 
-			} while (wr == null && retry > 0);
+			} while (retry > 0);
 
 			if (retry == 0)
 			{
@@ -1014,6 +1033,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 				try
 				{
 					wr.DeleteSearch(id);
+					break;
 				}
 				catch (Exception)
 				{
@@ -1022,7 +1042,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 					--retry;
 				}
 				
-			} while (wr == null && retry > 0);
+			} while (retry > 0);
 
 			if (retry == 0)
 			{
@@ -1050,7 +1070,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 					continue;
 				}
 				return retVal;
-			} while (wr == null && retry > 0);
+			} while (retry > 0);
 
 			if (retry == 0)
 			{
@@ -1072,6 +1092,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 				try
 				{
 					results = wr.GetSearchResources();
+					break;
 				}
 				catch (Exception)
 				{
@@ -1082,7 +1103,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 					--retry;									
 				}
 
-			} while (wr == null && retry > 0);
+			} while (retry > 0);
 
 
 			if (retry == 0)
@@ -1121,6 +1142,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
             try
             {
                 log = wr.GetErrorLogForSearch(id);
+                break;
             }
             catch (Exception)
             {
@@ -1129,7 +1151,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
                 --retry;
             }
 
-        } while (wr == null && retry > 0);
+        } while (retry > 0);
 
 
         if (retry == 0)

@@ -153,6 +153,9 @@ namespace ABI.ProteinPilot.WorkflowEngine
 						} // if task != null
 					} // for
 				} // try
+				catch
+				{ // a failed report is made again by the next one
+				}
 				finally
 				{ 
 					_reportEventSync = 0x00;
