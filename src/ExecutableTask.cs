@@ -171,6 +171,11 @@ namespace ABI.ProteinPilot.WorkflowEngine
                         var readThread  = new Thread(ReadStandardOutput);
                         readThread.Start();
                     }
+                    else if (Input != string.Empty)
+                    {
+                        // terminated as it started: no input list of it is left
+                        File.Delete(workingDirectory + Path.GetFileNameWithoutExtension(Command) + "_input_" + WorkflowID + ".xml");
+                    }
                 }
                 finally
                 {

@@ -320,6 +320,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
                         _tasks.RemoveAt(i);
                         task.State = Task.TaskState.Submitted;
                         search.state = Task.TaskState.Running;
+                        ++i;
                         break;
                     }
                 }
@@ -517,7 +518,8 @@ namespace ABI.ProteinPilot.WorkflowEngine
                         search.FocusingTask.LogFile = string.Format(g_focusingTaskLogFileMask, id);
                         search.FocusingTask.WriteLog = g_focusingTaskWriteLog;
                         search.FocusingTask.Flags = g_focusingFlags;
-                        search.FocusingTask.TaskID = id;
+                        search.FocusingTask.TaskID = id + "_" + g_focusingTaskName;
+                        search.FocusingTask.WorkflowID = id;
                     }
                     if (!string.IsNullOrEmpty(workflow.Tasks[0].Output))
                     {
@@ -722,7 +724,8 @@ namespace ABI.ProteinPilot.WorkflowEngine
                 _tasks.Remove(task);
             }
             else
-                task.State = Task.TaskState.Terminated;
+                lock (task) // not while the task starts its program
+                    task.State = Task.TaskState.Terminated;
         }
 
         public string GetErrorLogForSearch(string id)
@@ -878,7 +881,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 
         public static void Start()
         {
-            if (_listener == null || !_listener.IsAlive)
+            if (_listener == null)
             {
                 _listener = new Thread(listen);
             }
