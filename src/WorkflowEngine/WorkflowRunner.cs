@@ -320,7 +320,6 @@ namespace ABI.ProteinPilot.WorkflowEngine
                         _tasks.RemoveAt(i);
                         task.State = Task.TaskState.Submitted;
                         search.state = Task.TaskState.Running;
-                        ++i;
                         break;
                     }
                 }
