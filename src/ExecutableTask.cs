@@ -174,7 +174,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
                     else if (Input != string.Empty)
                     {
                         // terminated as it started: no input list of it is left
-                        File.Delete(workingDirectory + Path.GetFileNameWithoutExtension(Command) + "_input_" + WorkflowID + ".xml");
+                        File.Delete(InputListFile);
                     }
                 }
                 finally
@@ -327,6 +327,14 @@ namespace ABI.ProteinPilot.WorkflowEngine
                 return "\"" + workingDirectory + Parameters + "\"";
         }
 
+        /// <summary>
+        /// The list of input files handed to the program.
+        /// </summary>
+        string InputListFile
+        {
+            get { return SearchEngine.workingDirectory() + Path.GetFileNameWithoutExtension(Command) + "_input_" + WorkflowID + ".xml"; }
+        }
+
         string ParseInput()
         {
             var workingDirectory = SearchEngine.workingDirectory();
@@ -344,8 +352,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
                     fileList.Add(fli);
                 }
 
-                finput = workingDirectory + Path.GetFileNameWithoutExtension(Command)
-                    + "_input_" + WorkflowID + ".xml";
+                finput = InputListFile;
                 using var sw = new StreamWriter(new ocfstream(finput, Encrypted));
                 sw.Write(fileList.ToXMLString());
             }
