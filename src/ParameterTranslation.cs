@@ -16,18 +16,18 @@ namespace ABI.ProteinPilot.WorkflowEngine
 		/// </summary>
 		public static ParameterTranslation CreateDefault()
 		{
-			var strDLL = SearchEngine.workflowDirectory();
+			var path = SearchEngine.workflowDirectory();
 
 			//append trailing '\' to directory if missing
-			if (!strDLL.EndsWith(Path.DirectorySeparatorChar.ToString(CultureInfo.InvariantCulture)))
+			if (!path.EndsWith(Path.DirectorySeparatorChar.ToString(CultureInfo.InvariantCulture)))
 			{
-				strDLL = strDLL + Path.DirectorySeparatorChar;
+				path = path + Path.DirectorySeparatorChar;
 			}
 
-			string strOpenCFG = strDLL + @"ParagonParameters.xml";
-			strDLL += "ParameterTranslation.xml";
+			string strOpenCFG = path + @"ParagonParameters.xml";
+			path += "ParameterTranslation.xml";
 
-			using var reader = new StreamReader(new icfstream(strDLL));
+			using var reader = new StreamReader(new icfstream(path));
 			using var reader1 = new StreamReader(new icfstream(strOpenCFG));
 			using var xml = new XmlTextReader(reader);
 			using var xml1 = new XmlTextReader(reader1);
@@ -42,17 +42,17 @@ namespace ABI.ProteinPilot.WorkflowEngine
 		/// </summary>
 		public static string GetOpenParameterTranslation()
 		{
-			var strDLL = SearchEngine.workflowDirectory();
+			var path = SearchEngine.workflowDirectory();
 
 			//append trailing '\' to directory if missing
-			if (!strDLL.EndsWith(Path.DirectorySeparatorChar.ToString(CultureInfo.InvariantCulture)))
+			if (!path.EndsWith(Path.DirectorySeparatorChar.ToString(CultureInfo.InvariantCulture)))
 			{
-				strDLL = strDLL + Path.DirectorySeparatorChar;
+				path = path + Path.DirectorySeparatorChar;
 			}
 
-			strDLL += "ParameterTranslation.xml";
+			path += "ParameterTranslation.xml";
 
-			using var reader = new StreamReader(new icfstream(strDLL));
+			using var reader = new StreamReader(new icfstream(path));
 			return reader.ReadToEnd();
 		}
 	}

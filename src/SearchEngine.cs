@@ -650,8 +650,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 						| ABSciex.ProteinObjects.Resources.ResourceReplicator.ResourceFileEdited(translationFile,
 							"ABSciex.ProteinObjects.Resources.ParameterTranslation.xml"));
 					
-					float f071 = UIT.GetResponseCurve("RESPONSE_CURVE:2")[uisettings.SearchEffortName];
-					parameters.TagletProbabilityCutOff = f071;
+					parameters.TagletProbabilityCutOff = UIT.GetResponseCurve("RESPONSE_CURVE:2")[uisettings.SearchEffortName];
 					
 					parameters.Crypted									= ((System.Configuration.ConfigurationManager.AppSettings["Crypted"] == null)
 						|| (System.Configuration.ConfigurationManager.AppSettings["Crypted"] == "true"));
@@ -793,7 +792,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 
 		public Task.TaskState IsSearchFinished(string id)
 		{
-			Task.TaskState flag = Task.TaskState.Error;
+			Task.TaskState state = Task.TaskState.Error;
 			int retry = 60;
 			WorkflowRunner wr = null;
 
@@ -802,7 +801,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 				try
 				{
 					wr = this.GetWorkflowRunner(false);
-					flag = wr.IsSearchFinished(id);
+					state = wr.IsSearchFinished(id);
 					break;
 				}
 				catch (Exception ex)
@@ -820,7 +819,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 				this.current_error = "Could not instantiate WorkflowRunner. The server is not accessible or running different version of WorkflowEngine.";
 			}
 
-			return flag;
+			return state;
 		}
 
 		public string LoadFullProGroupReport(string workflow_id)
