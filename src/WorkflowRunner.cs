@@ -266,16 +266,16 @@ namespace ABI.ProteinPilot.WorkflowEngine
         }
         private static Search findTaskSearch(Task task)
         {
-            foreach (Search search1 in _searches)
+            foreach (Search search in _searches)
             {
-                if (search1.FinishTask != null && search1.FinishTask.CompareTo(task) == 0 ||
-                    search1.FocusingTask != null && search1.FocusingTask.CompareTo(task) == 0)
-                    return search1;
-                foreach (IWorkflow workflow in search1.Workflows)
+                if (search.FinishTask != null && search.FinishTask.CompareTo(task) == 0 ||
+                    search.FocusingTask != null && search.FocusingTask.CompareTo(task) == 0)
+                    return search;
+                foreach (IWorkflow workflow in search.Workflows)
                 {
                     Task[] tasks = workflow.Tasks;
                     if (Array.Find<Task>(tasks, (x => x.CompareTo(task) == 0)) != null)
-                        return search1;
+                        return search;
                 }
             }
             return null;
@@ -303,10 +303,10 @@ namespace ABI.ProteinPilot.WorkflowEngine
         {
             for (; i < _tasks.Count; ++i)
             {
-                Task task1 = _tasks[i];
-                if (task1.IsReady())
+                Task candidate = _tasks[i];
+                if (candidate.IsReady())
                 {
-                    Search search = findTaskSearch(task1);
+                    Search search = findTaskSearch(candidate);
                     if (search != null)
                     {
                         if (task != null)
@@ -314,7 +314,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
                             logMessage("not null");
                         }
 
-                        task = task1;
+                        task = candidate;
                         _submittedTasks.Add(task);
                         _submittedTasks.Sort();
                         _tasks.RemoveAt(i);
@@ -427,7 +427,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
         {
             string dir = SearchEngine.workingDirectory();
 
-            bool useCompression = (ConfigurationManager.AppSettings["Crypted"] == null || ConfigurationManager.AppSettings["Crypted"] == "true")  ? true : false;
+            bool useCompression = (ConfigurationManager.AppSettings["Crypted"] == null || ConfigurationManager.AppSettings["Crypted"] == "true");
 
             using (StreamWriter sw = new StreamWriter(new ocfstream(dir + string.Format(g_searchParametersFileNameMask, id), useCompression)))
             {
@@ -495,7 +495,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
             File.Copy(parameters.PeakList.FileName, newPeaklistName);
             parameters.PeakList.FileName = newPeaklistName;
 
-            bool useCompression = (ConfigurationManager.AppSettings["Crypted"] == null || ConfigurationManager.AppSettings["Crypted"] == "true") ? true : false;
+            bool useCompression = (ConfigurationManager.AppSettings["Crypted"] == null || ConfigurationManager.AppSettings["Crypted"] == "true");
 
             using (StreamWriter sw = new StreamWriter(new ocfstream(dir + string.Format(g_searchParametersFileNameMask, workflow.ID), useCompression)))
             {
@@ -588,13 +588,13 @@ namespace ABI.ProteinPilot.WorkflowEngine
                 string resultFile = dir + "result_" + id + ".htm";
                 _progroup_stream = new FileStream(resultFile, FileMode.Open, FileAccess.Read, FileShare.Read, chunkSize);
             }
-            int num = _progroup_stream.Read(data, 0, chunkSize);
-            if (num < chunkSize)
+            int bytesRead = _progroup_stream.Read(data, 0, chunkSize);
+            if (bytesRead < chunkSize)
             {
                 _progroup_stream.Close();
                 _progroup_stream = null;
             }
-            return num;
+            return bytesRead;
         }
 
         public string GetProGroupResultXMLFileName(string id)
@@ -626,13 +626,13 @@ namespace ABI.ProteinPilot.WorkflowEngine
                 _progroupXML_stream = new icfstream(resultFile, chunkSize);
 
             }
-            int num = _progroupXML_stream.Read(data, 0, chunkSize);
-            if (num < chunkSize)
+            int bytesRead = _progroupXML_stream.Read(data, 0, chunkSize);
+            if (bytesRead < chunkSize)
             {
                 _progroupXML_stream.Close();
                 _progroupXML_stream = null;
             }
-            return num;
+            return bytesRead;
         }
 
         #endregion Reading the reports and results
@@ -815,11 +815,11 @@ namespace ABI.ProteinPilot.WorkflowEngine
                                 int n = 0;
                                 do
                                 {
-                                    n = fs.Read(buffer, 0, 65536);
+                                    n = fs.Read(buffer, 0, buffer.Length);
                                     if (n > 0)
                                         os.Write(buffer, 0, n);
                                 }
-                                while (n >= 65536);
+                                while (n >= buffer.Length);
                             }
                         }
                         File.Delete(txtFile + ".tmp");
@@ -874,8 +874,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
                     results.Add(new SearchResource(Path.GetFileName(file)));
                 }
             }
-            SearchResource []retVal = results.ToArray<SearchResource>();
-            return retVal;
+            return results.ToArray();
         }
 
         public static void Start()
