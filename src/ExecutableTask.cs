@@ -52,8 +52,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
                     {
                         if (State != TaskState.Terminated || CompressResults)
                         {
-                            var str = DateTime.Now + "\t" + _si.FileName + " " + _si.Arguments + " terminated.";
-                            Log(str);
+                            Log(DateTime.Now + "\t" + _si.FileName + " " + _si.Arguments + " terminated.");
                         }
                         try
                         {

@@ -236,7 +236,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 						iSharedDataAcquired = _semaphore.WaitOne(1);
 						if(iSharedDataAcquired)
 						{
-							t.ActualNumThreads++;;
+							t.ActualNumThreads++;
 						}
 					}
 					
@@ -292,8 +292,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 		{
 			get
 			{
-				Version vw = System.Reflection.Assembly.GetAssembly(TaskRunner.info.GetType()).GetName().Version;
-				return vw;
+				return System.Reflection.Assembly.GetAssembly(TaskRunner.info.GetType()).GetName().Version;
 			}
 			
 		}

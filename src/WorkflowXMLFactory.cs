@@ -25,8 +25,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 			{
 				if(xml.NodeType==XmlNodeType.Element)
 				{
-					string nm = xml.Name.ToLower();
-					switch(nm)
+					switch(xml.Name.ToLower())
 					{
 						
 						case "workflow":
@@ -78,8 +77,7 @@ namespace ABI.ProteinPilot.WorkflowEngine
 				}
 			}
 			XMLWorkflow flow = (XMLWorkflow)workflows[wfName];
-			XMLWorkflow clone = flow.Clone();
-			return clone;
+			return flow.Clone();
 		}
 	
 	}
